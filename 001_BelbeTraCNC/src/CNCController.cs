@@ -854,9 +854,10 @@ namespace BelbeTra.CNC
 
                 if (lastCmd != null)
                 {
-                    // The handler is attached after queueing. If the last command is already
-                    // processed by then, the event has fired and WaitOne blocks.
+                    // The handler is attached after queueing, so a last command that is already
+                    // processed by then sets the event here instead.
                     lastCmd.OnProcessed += (s, e) => { lastExecuted.Set(); };
+                    if (lastCmd.Processed) lastExecuted.Set();
 
                     lastExecuted.WaitOne();
                 }
