@@ -79,10 +79,16 @@ namespace BelbeTra.CNC
         }
 
         /// <summary>
-        /// Takes the other point off this one in place. A null axis on either side gives null.
+        /// Takes the other point off this one in place. A null axis on either side gives null. A
+        /// null point, such as the zero of a CNC that sent no calibration, takes nothing off.
         /// </summary>
         public void Subtract(PointD3D point)
         {
+            if (point == null)
+            {
+                return;
+            }
+
             X -= point.X;
             Y -= point.Y;
             Z -= point.Z;
