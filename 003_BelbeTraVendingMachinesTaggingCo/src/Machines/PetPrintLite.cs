@@ -56,7 +56,7 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Machines
         /// <summary>
         /// Fixed machine zero (-50, -42, -15), passed to SetOffset at startup.
         /// </summary>
-        private static readonly PointD3D _machineZeroPosition = new PointD3D(X: CK_X_ZeroMachine, Y: CK_Y_ZeroMachine, Z: CK_Z_ZeroMachine);
+        private static readonly PointD3D _machineZeroPosition = new PointD3D(x: CK_X_ZeroMachine, y: CK_Y_ZeroMachine, z: CK_Z_ZeroMachine);
 
         #endregion
 

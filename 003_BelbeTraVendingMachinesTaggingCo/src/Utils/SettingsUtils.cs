@@ -91,6 +91,31 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Utils {
         }
     }
 
+    /// <summary>
+    /// One setting of a machine: its name, the key in SettingsCollection, and its text value.
+    /// </summary>
+    public class SettingElement : ConfigurationElement {
+        [ConfigurationProperty("name", IsRequired = true, IsKey = true)]
+        public string Name {
+            get {
+                return (string)this["name"];
+            }
+            set {
+                this["name"] = value;
+            }
+        }
+
+        [ConfigurationProperty("value")]
+        public string Value {
+            get {
+                return (string)this["value"];
+            }
+            set {
+                this["value"] = value;
+            }
+        }
+    }
+
     [ConfigurationCollection(typeof(SettingElement), AddItemName = "setting", CollectionType = ConfigurationElementCollectionType.BasicMap)]
     public class SettingsCollection : ConfigurationElementCollection {
         /// <summary>
