@@ -40,14 +40,13 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Machines
         void AfterPrint();
     }
     /// <summary>
-    /// Both = 4 is a bit of its own; Back | Front gives 3. A test for the Front or Back bit is
-    /// false for Both alone.
+    /// Both is Back | Front, so a test for either bit is true for Both.
     /// </summary>
     [Flags]
     public enum PrintSide
     {
         Back = 1,
         Front = 2,
-        Both = 4
+        Both = Back | Front
     }
 }
