@@ -242,9 +242,6 @@ namespace BelbeTra.VendingMachines.Tagging.Core
                 p.Y = (1 - t) * d1.Y + t * d2.Y;
 
                 toReturn.Add(p);
-                // The p0 parameter is reassigned here. From the second step on, the curve is
-                // evaluated with the last computed point as its start, not the original p0.
-                p0 = p;
             }
 
             toReturn.Add(p1);
