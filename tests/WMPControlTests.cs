@@ -22,19 +22,19 @@ namespace BelbeTra.Tests
         }
 
         [Fact]
-        public void PlayExistingFile_RaisesMediaEnded()
+        public void PlayExistingFile_RepeatsByDefault()
         {
             var file = Path.GetTempFileName();
             try
             {
                 using (var control = new WMPControl.WMPControl())
                 {
-                    var ended = false;
-                    control.MediaEnded += (s, e) => ended = true;
+                    var ended = 0;
+                    control.MediaEnded += (s, e) => ended++;
 
                     control.Play(file);
 
-                    Assert.True(PumpUntil(() => ended));
+                    Assert.True(PumpUntil(() => ended >= 2));
                 }
             }
             finally

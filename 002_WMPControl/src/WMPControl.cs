@@ -60,8 +60,8 @@ namespace WMPControl
         // ── Constructor / Dispose ─────────────────────────────────────────────
         public WMPControl()
         {
-            _repeat = true;
             InitializeComponent();
+            Repeat = true;
 
             axWindowsMediaPlayer1.uiMode             = "none";
             axWindowsMediaPlayer1.enableContextMenu  = false;
