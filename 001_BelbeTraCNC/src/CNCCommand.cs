@@ -23,6 +23,7 @@ namespace BelbeTra.CNC
         #region Fields
 
         private Timer _tmrExpires;
+        private readonly object _processedLock = new object();
         private static readonly ILog _logManager = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         #endregion Fields
@@ -194,24 +195,29 @@ namespace BelbeTra.CNC
             }
             set
             {
-                if (value && ProcessedAt == null)
+                // Under the lock, so the expiry timer and an ok that come at the same time run
+                // the handlers once.
+                lock (_processedLock)
                 {
-                    ProcessedAt = DateTime.Now;
-
-                    if (OnProcessed != null)
+                    if (value && ProcessedAt == null)
                     {
-                        Parallel.ForEach(OnProcessed.GetInvocationList(), d =>
+                        ProcessedAt = DateTime.Now;
+
+                        if (OnProcessed != null)
                         {
-                           d.DynamicInvoke(this, EventArgs.Empty);
-                        });
-                    }
+                            Parallel.ForEach(OnProcessed.GetInvocationList(), d =>
+                            {
+                               d.DynamicInvoke(this, EventArgs.Empty);
+                            });
+                        }
 
-                    // The log runs off-thread. SentAt.Value throws if Processed is set before
-                    // Sent, for example on an ok that arrives before the write is marked.
-                    new Action(() =>
-                    {
-                        _logManager.InfoFormat("Processed! Command={0} Seconds={1}", this.GetTextCommand(), ProcessedAt.Value.Subtract(SentAt.Value).TotalSeconds);
-                    }).BeginInvoke(null,null);
+                        // The log runs off-thread. SentAt.Value throws if Processed is set before
+                        // Sent, for example on an ok that arrives before the write is marked.
+                        new Action(() =>
+                        {
+                            _logManager.InfoFormat("Processed! Command={0} Seconds={1}", this.GetTextCommand(), ProcessedAt.Value.Subtract(SentAt.Value).TotalSeconds);
+                        }).BeginInvoke(null,null);
+                    }
                 }
             }
         }
