@@ -437,12 +437,16 @@ namespace BelbeTra.CNC
         #region Methods
 
         /// <summary>
-        /// Each call starts new threads. A second initial string, such as grbl followed by hash,
-        /// gives duplicate sender and monitor threads.
+        /// Only the first call starts the threads. A second initial string, such as grbl followed
+        /// by hash or a banner resent after a soft reset, finds them running and starts no others.
         /// </summary>
         private void StartCommandThreads()
         {
-            _tExecutor = new Thread(SendCommands) { Priority = ThreadPriority.Highest };
+            var executor = new Thread(SendCommands) { Priority = ThreadPriority.Highest };
+            if (Interlocked.CompareExchange(ref _tExecutor, executor, null) != null)
+            {
+                return;
+            }
             _tExecutor.Start();
 
             _tMonitor = new Thread(VerifyPosition) { Priority = ThreadPriority.Normal };
@@ -472,17 +476,17 @@ namespace BelbeTra.CNC
                                  // so entries that were sent and processed do not stay.
                                  cmd.OnProcessed += (o, e) =>
                                  {
-                                     _charsOnBuffer -= cmd.Text.Length; 
+                                     Interlocked.Add(ref _charsOnBuffer, -cmd.Text.Length);
                                      RemoveCommandFromQueue(cmd);
                                  };
 
                                  Log("==> Writing command: {0}", cmd.Text);
 
                                  // Waits until the controller has room and the OS write buffer is
-                                 // empty. For example, with 110 chars pending and a 20-char line,
-                                 // 130 > 125, so it waits for an ok.
-                                 while ((_charsOnBuffer + cmd.Text.Length) > CK_MaxCharsOnArduinoBuffer ||
-                                        (_sendingCommands && _port.BytesToWrite > 0))
+                                 // empty, or until Stop. For example, with 110 chars pending and a
+                                 // 20-char line, 130 > 125, so it waits for an ok.
+                                 while (_sendingCommands &&
+                                        ((_charsOnBuffer + cmd.Text.Length) > CK_MaxCharsOnArduinoBuffer || _port.BytesToWrite > 0))
                                  {
                                      Thread.Sleep(CK_ExecutorInterval);
                                  }
@@ -507,7 +511,7 @@ namespace BelbeTra.CNC
                                  // the expiry timer.
                                  cmd.Sent = true;
                                 
-                                 _charsOnBuffer += cmd.Text.Length;
+                                 Interlocked.Add(ref _charsOnBuffer, cmd.Text.Length);
 
 
                                  Log("Command sent: {0}", cmd.Text);
@@ -642,6 +646,7 @@ namespace BelbeTra.CNC
                 if (!command.WaitForOkAsync)
                 {
                     wasProcessed.WaitOne();
+                    wasProcessed.Dispose();
                 }
             }
             else
@@ -771,9 +776,17 @@ namespace BelbeTra.CNC
         /// </summary>
         public void Restart()
         {
-            // Sent directly, not queued, so _charsOnBuffer is not reset and still counts anything
-            // that was in flight.
+            // Sent directly, not queued. The controller drops the lines in its buffer without an
+            // ok, so the commands in flight are marked processed: that gives their room back,
+            // takes them out of the queue and lets their waiters go on.
             ExecuteRTCommand("\x18");
+
+            List<CNCCommand> inFlight;
+            lock (_commandQueue)
+            {
+                inFlight = _commandQueue.Where(c => c.Sent && !c.Processed).ToList();
+            }
+            inFlight.ForEach(c => c.Processed = true);
             Log("Restarting.");
         }
 
@@ -964,10 +977,11 @@ namespace BelbeTra.CNC
             //This could cause error, if any other answer comes in reverse order.
             lock (_commandQueue)
             {
-                // Each ok is matched to the oldest unprocessed entry in the queue, so this assumes
-                // the controller answers in the order lines were sent. Unsent entries can also
-                // match.
-                cmd = _commandQueue.FirstOrDefault((c) => !c.Processed);
+                // Each ok is matched to the oldest sent and unprocessed entry in the queue, so this
+                // assumes the controller answers in the order lines were sent. The entry is taken
+                // out here, so an ok parsed at the same time on another thread matches the next one.
+                cmd = _commandQueue.FirstOrDefault((c) => c.Sent && !c.Processed);
+                _commandQueue.Remove(cmd);
             }
 
             if (cmd != null)
