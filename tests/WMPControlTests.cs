@@ -44,6 +44,30 @@ namespace BelbeTra.Tests
         }
 
         [Fact]
+        public void RepeatOff_PlaysOnce()
+        {
+            var file = Path.GetTempFileName();
+            try
+            {
+                using (var control = new WMPControl.WMPControl())
+                {
+                    var ended = 0;
+                    control.MediaEnded += (s, e) => ended++;
+
+                    control.Repeat = false;
+                    control.Play(file);
+
+                    Assert.False(PumpUntil(() => ended >= 2));
+                    Assert.Equal(1, ended);
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void PlayMissingFile_RaisesErrorWithCodeAndPath()
         {
             var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");

@@ -33,9 +33,10 @@ namespace WMPControl
             set
             {
                 _repeat = value;
-                // Loop mode and playCount are set together so that both follow Repeat.
+                // Loop mode and playCount are set together so that both follow Repeat. The player
+                // takes a count of at least 1, which is a single playback.
                 axWindowsMediaPlayer1.settings.setMode("loop", value);
-                axWindowsMediaPlayer1.settings.playCount = value ? 9999 : 0;
+                axWindowsMediaPlayer1.settings.playCount = value ? 9999 : 1;
             }
         }
 
@@ -73,11 +74,6 @@ namespace WMPControl
             axWindowsMediaPlayer1.MediaError      += axWindowsMediaPlayer1_MediaError;
             axWindowsMediaPlayer1.ErrorEvent      += axWindowsMediaPlayer1_ErrorEvent;
             axWindowsMediaPlayer1.ClickEvent      += axWindowsMediaPlayer1_ClickEvent;
-        }
-
-        ~WMPControl()
-        {
-            axWindowsMediaPlayer1.close();
         }
 
         // ── Public methods ────────────────────────────────────────────────────
@@ -139,6 +135,10 @@ namespace WMPControl
         // ── InitializeComponent  ──────────────────────────────────────────────
         protected override void Dispose(bool disposing)
         {
+            // The player is closed here, on the thread that owns it, and not from the finalizer
+            // thread.
+            if (disposing)
+                axWindowsMediaPlayer1.close();
             if (disposing && components != null)
                 components.Dispose();
             base.Dispose(disposing);

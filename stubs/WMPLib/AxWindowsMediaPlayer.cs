@@ -176,7 +176,26 @@ namespace AxWMPLib
                 _modes[mode] = value;
             }
 
-            public int playCount { get; set; }
+            private int _playCount = 1;
+
+            /// <summary>
+            /// At least 1, as in the player, which refuses a smaller count.
+            /// </summary>
+            public int playCount
+            {
+                get
+                {
+                    return _playCount;
+                }
+                set
+                {
+                    if (value < 1)
+                    {
+                        throw new ArgumentException("playCount must be at least 1.");
+                    }
+                    _playCount = value;
+                }
+            }
 
             public int volume { get; set; }
 
