@@ -112,6 +112,8 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Machines {
         /// </summary>
         public void StartupRoutine(StartupParameters parameters) {
             _timeout = false;
+            _waitSystemConnect = true;
+            _waitCNCConnect = true;
 
             TagPrinter.PutRemoveTagPosition = SpecificMachineSettings.SettingAsPointD3D("PutRemoveTagPosition");
             TagPrinter.TurnDrawer90Position = SpecificMachineSettings.SettingAsPointD3D("TurnDrawer90Position");

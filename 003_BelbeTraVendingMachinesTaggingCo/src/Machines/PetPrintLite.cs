@@ -93,8 +93,10 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Machines
         /// <param name="parameters">The startup parameters, including the CNC port and baud rate</param>
         private void StartMachine(StartupParameters parameters)
         {
-            // Cleared on each start so a timeout from an earlier attempt does not end this wait.
+            // Cleared on each start so a timeout or a connection from an earlier attempt does not
+            // end this wait.
             _timeout = false;
+            _waitCNCConnect = true;
             if (!TagPrinter.IsCNCConnected)
             {
                 // The handlers are attached before StartCNC so a connection or timeout raised
@@ -112,6 +114,10 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Machines
                 };
 
                 TagPrinter.StartCNC(parameters.CNCComPort, parameters.CNCBaudRate, parameters.CNCDebug);
+            }
+            else
+            {
+                _waitCNCConnect = false;
             }
             // Returns only when the CNC reports connected or timed out, polling every 50 ms.
             do
