@@ -58,11 +58,11 @@ namespace BelbeTra.Tests
         }
 
         [Fact]
-        public void InvertingSideWithNoPoints_Throws()
+        public void InvertingSideWithNoPoints_GivesNoPoints()
         {
-            var batch = new GCodeBatch(new List<PointD3D>(), new List<PointD3D>()) { InvertBack = true };
+            var batch = new GCodeBatch(new List<PointD3D> { new PointD3D(1, 2) }, new List<PointD3D>()) { InvertBack = true };
 
-            Assert.Throws<ArgumentException>(() => batch.GetPointsFor(PrintSide.Back));
+            Assert.Empty(batch.GetPointsFor(PrintSide.Back));
         }
     }
 
@@ -123,6 +123,24 @@ namespace BelbeTra.Tests
             Assert.Equal(new PointD3D(-5, -5, -2), settings.SettingAsPointD3D("IdlePosition"));
             Assert.Equal(5, settings.SettingAs<double>("DrawerTurnTolerance.Value"));
             Assert.Null(settings.SettingAsPointD3D("NoSuchSetting"));
+        }
+
+        [Fact]
+        public void SettingAs_ReadsDecimalPointWhateverTheCulture()
+        {
+            var settings = new SettingsCollection();
+            settings.Add(new SettingElement { Name = "DrawerTurnTolerance.Value", Value = "2.5" });
+            var current = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+
+                Assert.Equal(2.5, settings.SettingAs<double>("DrawerTurnTolerance.Value"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = current;
+            }
         }
 
         [Fact]

@@ -161,7 +161,7 @@ namespace BelbeTra.VendingMachines.Tagging.Core
 
 		private void GetYBounds(List<PointD3D> points, out double? minY, out double? maxY)
 		{
-			// An empty list throws, so inverting a side with no points fails.
+			// An empty list throws, so GetPointsFor inverts only a side that has points.
 			if (points.Count == 0)
 				throw new ArgumentException();
 			minY = null;
@@ -266,7 +266,7 @@ namespace BelbeTra.VendingMachines.Tagging.Core
 			// CleanDuplicatedPoints build new lists and leave it as it is.
 			var pointsToMove = GetPointsForSide(side) ?? new List<PointD3D>();
 
-			if (IsSideInverted(side))
+			if (IsSideInverted(side) && pointsToMove.Count > 0)
 				pointsToMove = InvertPoints(pointsToMove);
 
 			var cleanedPoints = CleanDuplicatedPoints(pointsToMove);

@@ -149,9 +149,9 @@ namespace BelbeTra.VendingMachines.Tagging.Core.Utils {
         public T SettingAs<T>(string key) {
             var settings = (SettingElement)BaseGet(key);
             if (settings != null) {
-                // Convert.ChangeType uses the current culture, unlike SettingAsPointD3D. A missing
-                // key gives default(T), such as 0.0.
-                return (T)Convert.ChangeType(settings.Value, typeof(T));
+                // Read with en-US, as SettingAsPointD3D is. A missing key gives default(T), such
+                // as 0.0.
+                return (T)Convert.ChangeType(settings.Value, typeof(T), culture);
             }
             return default(T);
         }
