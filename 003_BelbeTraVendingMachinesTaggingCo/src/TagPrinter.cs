@@ -286,14 +286,14 @@ namespace BelbeTra.VendingMachines.Tagging.Core
         {
             GCodeBatch batch = new GCodeBatch();
 
-            // The front side is generated only for double-sided tags. An empty text on either side
-            // leaves that side's point list unset.
-            if (tagToPrint.DoubleSided && tagToPrint.TextToEngraveOnFront != string.Empty)
+            // The front side is generated only for double-sided tags. An empty or blank text on
+            // either side leaves that side's point list unset.
+            if (tagToPrint.DoubleSided && !string.IsNullOrWhiteSpace(tagToPrint.TextToEngraveOnFront))
             {
                 batch.GCodeFrontPoints = GetPoints(TextUtils.BuildGeometry(tagToPrint, true));
             }
 
-            if (tagToPrint.TextToEngraveOnBack != string.Empty)
+            if (!string.IsNullOrWhiteSpace(tagToPrint.TextToEngraveOnBack))
             {
                 batch.GCodeBackPoints = GetPoints(TextUtils.BuildGeometry(tagToPrint, false));
             }

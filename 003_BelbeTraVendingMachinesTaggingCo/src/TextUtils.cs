@@ -54,13 +54,13 @@ namespace BelbeTra.VendingMachines.Tagging.Core {
                         ft.SetFontSize(delta * (1.0 / deltaSubtitle), 0, pos);
                         ft.SetFontSize(delta, pos, text.Length - pos);
                     } while (ft.Width < printAreaWidth && ft.Height < printAreaHeight);
+                    // Undoes the last subtitle step that overflowed.
+                    deltaSubtitle += CK_IncreaseSubtitleFontFactor;
                 }
             } else {
                 fontSize = delta;
             }
-            // Undoes the last subtitle step that overflowed. Without emphasis this brings the rate
-            // back to 1.0, from 1.0 to 1.1. A caller must not read 1.1 as a scale in that case.
-            deltaSubtitle += CK_IncreaseSubtitleFontFactor;
+            // Without emphasis the rate stays 1.0.
             subtitleRate = deltaSubtitle;
         }
 
@@ -72,7 +72,7 @@ namespace BelbeTra.VendingMachines.Tagging.Core {
 
             // This splits at the first '\r', while GetRatesForText splits at "\r\n" and also
             // requires a non-blank title. A text with a lone CR or a blank title is therefore
-            // sized uniformly but drawn with the title scaled by 1/subtitleRate.
+            // sized uniformly, and drawn so with a subtitleRate of 1.0.
             int pos = text.IndexOf('\r');
             bool hasSubtitle = pos != -1;
             bool rotateFromTitle = emphasizeTitle && hasSubtitle;
@@ -87,7 +87,9 @@ namespace BelbeTra.VendingMachines.Tagging.Core {
 
             // The geometry is built at origin (0,0) with centered alignment. Any positioning
             // inside the print area is left to the caller.
-            return (GeometryGroup)ft.BuildGeometry(new System.Windows.Point(0, 0));
+            // A text with no glyphs, such as blank text, gives an empty geometry that is not a
+            // group, and an empty group stands for it.
+            return ft.BuildGeometry(new System.Windows.Point(0, 0)) as GeometryGroup ?? new GeometryGroup();
         }
 
         /// <summary>
