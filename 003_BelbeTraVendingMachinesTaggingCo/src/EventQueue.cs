@@ -77,6 +77,7 @@ namespace BelbeTra.VendingMachines.Tagging.Core
 				});
 			}
 			executed.WaitOne();
+			executed.Dispose();
 		}
 
 		private struct EventData

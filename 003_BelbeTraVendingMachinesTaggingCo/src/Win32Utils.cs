@@ -33,6 +33,9 @@ namespace BelbeTra.VendingMachines.Tagging.Core {
         [DllImport("kernel32.dll", ExactSpelling = true)]
         private static extern IntPtr GetCurrentProcess();
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
+
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         private static extern bool OpenProcessToken(IntPtr h, int acc, ref IntPtr phtok);
 
@@ -63,6 +66,7 @@ namespace BelbeTra.VendingMachines.Tagging.Core {
             // the layout as Count, Luid, Attr with no padding, as AdjustTokenPrivileges expects.
             ok = LookupPrivilegeValue(null, SE_SHUTDOWN_NAME, ref tp.Luid);
             ok = AdjustTokenPrivileges(htok, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+            CloseHandle(htok);
             ok = ExitWindowsEx(flg, 0);
         }
 
