@@ -22,7 +22,7 @@ namespace BelbeTra.Tests
         }
 
         [Fact]
-        public void PlayExistingFile_RepeatsByDefault()
+        public void PlayExistingFile_RepeatsByDefaultAndPlaysOnceWithRepeatOff()
         {
             var file = Path.GetTempFileName();
             try
@@ -33,30 +33,11 @@ namespace BelbeTra.Tests
                     control.MediaEnded += (s, e) => ended++;
 
                     control.Play(file);
-
                     Assert.True(PumpUntil(() => ended >= 2));
-                }
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
-        [Fact]
-        public void RepeatOff_PlaysOnce()
-        {
-            var file = Path.GetTempFileName();
-            try
-            {
-                using (var control = new WMPControl.WMPControl())
-                {
-                    var ended = 0;
-                    control.MediaEnded += (s, e) => ended++;
 
                     control.Repeat = false;
+                    ended = 0;
                     control.Play(file);
-
                     Assert.False(PumpUntil(() => ended >= 2));
                     Assert.Equal(1, ended);
                 }
